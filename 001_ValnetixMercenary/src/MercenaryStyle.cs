@@ -37,7 +37,7 @@ namespace Valnetix.Mercenary {
  /// within 0.025 of a stroke and 0 beyond 0.055. Apply(false,true) drops the CPU copy, so the
  /// pixels cannot be rewritten later.
  /// </summary>
- internal Texture2D SymbolTexture { get { if(symbol) return symbol; symbol=new Texture2D(128,128,TextureFormat.RGBA32,false){name="MercenaryExpose_"+Id,wrapMode=TextureWrapMode.Clamp};var pixels=new Color[128*128];for(int y=0;y<128;y++)for(int x=0;x<128;x++){float d=Shape(new Vector2((x+.5f)/128f*2-1,(y+.5f)/128f*2-1));float a=1f-Mathf.SmoothStep(.025f,.055f,d);pixels[y*128+x]=new Color(a,a,a,a);}symbol.SetPixels(pixels);symbol.Apply(false,true);return symbol;} }
+ internal Texture2D SymbolTexture { get { if(symbol) return symbol; symbol=new Texture2D(128,128,TextureFormat.RGBA32,false){name="MercenaryExpose_"+Id,wrapMode=TextureWrapMode.Clamp};var pixels=new Color[128*128];for(int y=0;y<128;y++)for(int x=0;x<128;x++){float d=Shape(new Vector2((x+.5f)/128f*2-1,(y+.5f)/128f*2-1));float a=1f-Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(.025f,.055f,d));pixels[y*128+x]=new Color(a,a,a,a);}symbol.SetPixels(pixels);symbol.Apply(false,true);return symbol;} }
  /// <summary>
  /// For t from 0 to 0.65 the colour fades from transparent to the look's colour, then to white at
  /// t=1. For example, t=0.325 gives the colour at half strength and half alpha.

@@ -14,6 +14,7 @@ using RoR2.UI.MainMenu;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using BepInEx.Logging;
+using Valnetix.Mercenary;
 
 namespace EclipsePlaytestMercenaryE7
 {
@@ -210,6 +211,13 @@ namespace EclipsePlaytestMercenaryE7
             // Copies the array so later changes to the body's skin list do not alter the preview's
             // list.
             displayController.skins = (SkinDef[])modelPrefab.GetComponent<ModelSkinController>().skins.Clone();
+        }
+
+        private void OnDestroy()
+        {
+            RoR2Application.onLoad -= SyncDisplaySkins;
+            MainMenuController.OnMainMenuInitialised -= SyncDisplaySkins;
+            if (instance == this) { instance = null; }
         }
 
         private Texture2D ReadTexture(string name, bool linear)
