@@ -20,7 +20,7 @@ namespace Tests
     /// </summary>
     internal sealed class Session : IDisposable
     {
-        private static readonly string Built = FindBuilt();
+        internal static readonly string Built = FindBuilt();
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter log = new StringWriter();
         private readonly string folder = Path.Combine(Path.GetTempPath(), "merc-" + Guid.NewGuid().ToString("N"));

@@ -99,25 +99,55 @@ namespace UnityEngine
 
     public struct Matrix4x4
     {
-        private float[] m;
+        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
 
-        public static Matrix4x4 identity
-        {
-            get
-            {
-                var result = new Matrix4x4();
-                for (int i = 0; i < 4; i++) result[i, i] = 1;
-                return result;
-            }
-        }
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
 
         public float this[int row, int column]
         {
-            get { return m == null ? 0 : m[row * 4 + column]; }
+            get
+            {
+                switch (row * 4 + column)
+                {
+                    case 0: return m00;
+                    case 1: return m01;
+                    case 2: return m02;
+                    case 3: return m03;
+                    case 4: return m10;
+                    case 5: return m11;
+                    case 6: return m12;
+                    case 7: return m13;
+                    case 8: return m20;
+                    case 9: return m21;
+                    case 10: return m22;
+                    case 11: return m23;
+                    case 12: return m30;
+                    case 13: return m31;
+                    case 14: return m32;
+                    default: return m33;
+                }
+            }
             set
             {
-                if (m == null) m = new float[16];
-                m[row * 4 + column] = value;
+                switch (row * 4 + column)
+                {
+                    case 0: m00 = value; break;
+                    case 1: m01 = value; break;
+                    case 2: m02 = value; break;
+                    case 3: m03 = value; break;
+                    case 4: m10 = value; break;
+                    case 5: m11 = value; break;
+                    case 6: m12 = value; break;
+                    case 7: m13 = value; break;
+                    case 8: m20 = value; break;
+                    case 9: m21 = value; break;
+                    case 10: m22 = value; break;
+                    case 11: m23 = value; break;
+                    case 12: m30 = value; break;
+                    case 13: m31 = value; break;
+                    case 14: m32 = value; break;
+                    default: m33 = value; break;
+                }
             }
         }
 
@@ -125,10 +155,12 @@ namespace UnityEngine
         {
             get
             {
-                System.Numerics.Matrix4x4.Invert(ToNumerics(), out var inverted);
-                var result = new Matrix4x4();
-                for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) result[r, c] = Element(inverted, r, c);
-                return result;
+                System.Numerics.Matrix4x4.Invert(ToNumerics(), out var n);
+                return new Matrix4x4
+                {
+                    m00 = n.M11, m01 = n.M12, m02 = n.M13, m03 = n.M14, m10 = n.M21, m11 = n.M22, m12 = n.M23, m13 = n.M24,
+                    m20 = n.M31, m21 = n.M32, m22 = n.M33, m23 = n.M34, m30 = n.M41, m31 = n.M42, m32 = n.M43, m33 = n.M44
+                };
             }
         }
 
@@ -191,21 +223,7 @@ namespace UnityEngine
 
         private System.Numerics.Matrix4x4 ToNumerics()
         {
-            return new System.Numerics.Matrix4x4(
-                this[0, 0], this[0, 1], this[0, 2], this[0, 3],
-                this[1, 0], this[1, 1], this[1, 2], this[1, 3],
-                this[2, 0], this[2, 1], this[2, 2], this[2, 3],
-                this[3, 0], this[3, 1], this[3, 2], this[3, 3]);
-        }
-
-        private static float Element(System.Numerics.Matrix4x4 n, int r, int c)
-        {
-            var rows = new[,]
-            {
-                { n.M11, n.M12, n.M13, n.M14 }, { n.M21, n.M22, n.M23, n.M24 },
-                { n.M31, n.M32, n.M33, n.M34 }, { n.M41, n.M42, n.M43, n.M44 }
-            };
-            return rows[r, c];
+            return new System.Numerics.Matrix4x4(m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
         }
     }
 
