@@ -76,7 +76,7 @@ namespace Tests
             {
                 foreach (var style in MercenaryStyle.All.Where(s => s.Id != "04-mantis")) Assert.Contains("MERCENARY_PRESENTATION_REGISTERED " + style.Id, session.Log);
                 Assert.Contains("MERCENARY_PRESENTATION_FAILED 04-mantis", session.Log);
-                Engine.Frames(120 * 60);
+                Engine.Frames(121 * 60);
                 Assert.Contains("MERCENARY_PRESENTATION_READY 7/8", session.Log);
             }
         }

@@ -214,7 +214,7 @@ namespace UnityEngine
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal MonoBehaviour owner;
-        internal float waitUntil;
+        internal long waitUntil;
     }
 
     public sealed class WaitForSecondsRealtime

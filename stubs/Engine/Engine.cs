@@ -15,14 +15,15 @@ namespace Host
     {
         public const float Step = 1f / 60f;
         internal static readonly List<GameObject> objects = new List<GameObject>();
-        internal static float clock;
+        internal static long frame;
         private static readonly List<Object> doomed = new List<Object>();
         private static readonly List<Coroutine> routines = new List<Coroutine>();
+        internal static float clock => frame * Step;
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static void Frame()
         {
-            clock += Step;
+            frame++;
             foreach (var behaviour in Live())
             {
                 if (!behaviour.started && behaviour.awake)
@@ -33,7 +34,7 @@ namespace Host
             }
             foreach (var behaviour in Live()) Send(behaviour, "FixedUpdate");
             foreach (var behaviour in Live()) Send(behaviour, "Update");
-            foreach (var routine in routines.ToArray()) if (routine.owner && routine.owner.gameObject.activeInHierarchy && routine.waitUntil <= clock) Advance(routine);
+            foreach (var routine in routines.ToArray()) if (routine.owner && routine.owner.gameObject.activeInHierarchy && routine.waitUntil <= frame) Advance(routine);
             routines.RemoveAll(routine => routine.stack.Count == 0 || !routine.owner);
             foreach (var behaviour in Live()) Send(behaviour, "LateUpdate");
             Flush();
@@ -172,7 +173,7 @@ namespace Host
                     routine.stack.Push(nested);
                     continue;
                 }
-                if (top.Current is WaitForSecondsRealtime wait) routine.waitUntil = clock + wait.seconds;
+                if (top.Current is WaitForSecondsRealtime wait) routine.waitUntil = frame + (long)Math.Ceiling(wait.seconds / Step - 1e-3);
                 return;
             }
         }
