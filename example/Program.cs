@@ -32,8 +32,8 @@ namespace Example
             Game.MainMenu();
             var bodySkins = Game.MercBody.GetComponent<CharacterBody>().modelLocator.modelTransform.GetComponent<ModelSkinController>().skins;
             var displaySkins = Game.MercDisplay.GetComponentInChildren<ModelSkinController>(true).skins;
-            Console.WriteLine("body skins: " + string.Join(", ", bodySkins.Select(s => s.name)));
-            Console.WriteLine("display skins: " + string.Join(", ", displaySkins.Select(s => s.name)));
+            Console.WriteLine("body skins: " + string.Join(", ", bodySkins.Select(Named)));
+            Console.WriteLine("display skins: " + string.Join(", ", displaySkins.Select(Named)));
 
             Console.WriteLine("== lobby");
             var display = Game.SpawnDisplay().GetComponentInChildren<ModelSkinController>();
@@ -104,6 +104,11 @@ namespace Example
             Console.WriteLine("  expose _MainTex after: " + mark.sharedMaterial.GetTexture("_MainTex").name);
             var moved = model.Find("MercMesh").GetComponent<SkinnedMeshRenderer>().sharedMesh;
             Console.WriteLine("  cloth motion moved vertices: " + (moved != mesh || !moved.vertices.SequenceEqual(rest)));
+        }
+
+        private static string Named(SkinDef skin)
+        {
+            return R2API.LanguageAPI.Tokens.TryGetValue(skin.nameToken, out var text) ? skin.name + " \"" + text + "\"" : skin.name;
         }
 
         private static void Mark()

@@ -153,6 +153,7 @@ namespace Tests
                 Assert.Equal("MercenaryExpose_03-silk-circuit", custom.GetTexture("_MainTex").name);
                 Assert.Same(style.Ramp, custom.GetTexture("_RemapTex"));
                 Assert.Equal(style.Color, custom.GetColor("_TintColor"));
+                Assert.False(custom.IsKeywordEnabled("USE_CLOUDS") || custom.IsKeywordEnabled("CLOUDOFFSET"));
                 Assert.Contains("Eclipse_Mercenary_SilkCircuit_expose", Session.Posted(0));
                 Session.Apply(player, "skinMercDefault");
                 Assert.Equal("texMercExposedMask", mark.sharedMaterial.GetTexture("_MainTex").name);
@@ -208,6 +209,10 @@ namespace Tests
                 int sounds = AkSoundEngine.Log.Count;
                 Util.PlayAttackSpeedSound(GroundLight2.slash1Sound, player.gameObject, 1);
                 Assert.Equal(new[] { GroundLight2.slash1Sound }, Session.Posted(sounds));
+                var display = Session.Display.skins;
+                Session.Body.skins = Session.Body.skins.Take(1).ToArray();
+                Game.MainMenu();
+                Assert.Same(display, Session.Display.skins);
             }
         }
     }

@@ -62,6 +62,7 @@ namespace Tests
                 Assert.False(run.MoveNext());
                 Assert.Contains("MERCENARY_NATIVE_SKINS_DISABLED System.TimeoutException", session.Log);
                 Assert.Same(before, Session.Body.skins);
+                Assert.Null(Session.Display);
             }
         }
 

@@ -217,7 +217,6 @@ namespace EclipsePlaytestMercenaryE7
         {
             RoR2Application.onLoad -= SyncDisplaySkins;
             MainMenuController.OnMainMenuInitialised -= SyncDisplaySkins;
-            if (instance == this) { instance = null; }
         }
 
         private Texture2D ReadTexture(string name, bool linear)

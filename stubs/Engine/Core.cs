@@ -50,11 +50,6 @@ namespace UnityEngine
         {
             return RuntimeHelpers.GetHashCode(this);
         }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().Name + ")";
-        }
     }
 
     public class ScriptableObject : Object
@@ -251,8 +246,6 @@ namespace UnityEngine
             get { return localToWorldMatrix.MultiplyPoint3x4(Vector3.zero); }
             set { localPosition = parentNode ? parentNode.worldToLocalMatrix.MultiplyPoint3x4(value) : value; }
         }
-
-        public Quaternion rotation => parentNode ? parentNode.rotation * localRotation : localRotation;
 
         public Matrix4x4 localToWorldMatrix
         {

@@ -86,15 +86,6 @@ namespace UnityEngine
         }
 
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
-
-        public static Quaternion operator *(Quaternion a, Quaternion b)
-        {
-            return new Quaternion(
-                a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-                a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-                a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-                a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-        }
     }
 
     public struct Matrix4x4

@@ -96,8 +96,6 @@ namespace UnityEngine
 
         public void SetFloat(string property, float value) => values[property] = value;
 
-        public float GetFloat(string property) => values.TryGetValue(property, out var value) ? (float)value : 0f;
-
         public void SetTexture(string property, Texture value) => values[property] = value;
 
         public Texture GetTexture(string property) => values.TryGetValue(property, out var value) ? (Texture)value : null;
@@ -165,11 +163,9 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture };
+            return new Sprite { name = texture.name };
         }
     }
 

@@ -15,7 +15,7 @@ namespace Host
 {
     public static class Game
     {
-        public const int BoneCount = 93;
+        private const int BoneCount = 93;
 
         public static GameObject MercBody { get; private set; }
 

@@ -119,8 +119,6 @@ namespace RoR2
     /// </summary>
     public static class SkinCatalog
     {
-        public static SkinDef[] allSkinDefs { get; private set; } = new SkinDef[0];
-
         [SystemInitializer(typeof(BodyCatalog))]
         private static IEnumerator Init()
         {
@@ -131,7 +129,6 @@ namespace RoR2
                 if (locator) skins.AddRange(locator.modelTransform.GetComponent<ModelSkinController>().skins);
             }
             foreach (var skin in skins) if (skin.runtimeSkin == null) yield return skin.BakeAsync();
-            allSkinDefs = skins.ToArray();
         }
     }
 
