@@ -40,6 +40,8 @@ namespace Tests
             using (var session = new Session())
             {
                 Assert.Contains("MERCENARY_E7_REGISTERED", session.Log);
+                var again = (System.Collections.IEnumerator)Session.Call(typeof(EclipsePlaytestMercenaryE7.DeliDuelist), "InitializeSkin", null);
+                while (again.MoveNext()) Engine.Frame();
                 Assert.Single(Session.Body.skins, s => s.name == "EclipsePlaytestMercenaryE7DeliDuelist");
                 var player = Session.Player("EclipsePlaytestMercenaryE7DeliDuelist");
                 Assert.Equal("EclipseMercenaryE7_sword", player.modelLocator.modelTransform.Find("MercSwordMesh").GetComponent<SkinnedMeshRenderer>().sharedMesh.name);
