@@ -70,7 +70,7 @@ namespace UnityEngine
         {
             this.name = name;
             transform = new Transform();
-            transform.owner = this;
+            transform.attached = this;
             components.Add(transform);
             Host.Engine.objects.Add(this);
         }
@@ -99,7 +99,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             var component = (Component)Activator.CreateInstance(type, true);
-            component.owner = this;
+            component.attached = this;
             components.Add(component);
             if (component is ParticleSystem) AddComponent<ParticleSystemRenderer>();
             Host.Engine.Wake(component);
@@ -152,41 +152,41 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        internal GameObject owner;
+        internal GameObject attached;
 
-        public GameObject gameObject => owner;
+        public GameObject gameObject => attached;
 
-        public Transform transform => owner.transform;
+        public Transform transform => attached.transform;
 
         public override string name
         {
-            get { return owner.name; }
-            set { owner.name = value; }
+            get { return attached.name; }
+            set { attached.name = value; }
         }
 
         public T GetComponent<T>()
         {
-            return owner.GetComponent<T>();
+            return attached.GetComponent<T>();
         }
 
         public T[] GetComponents<T>()
         {
-            return owner.GetComponents<T>();
+            return attached.GetComponents<T>();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
-            return owner.GetComponentInChildren<T>(includeInactive);
+            return attached.GetComponentInChildren<T>(includeInactive);
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            return owner.GetComponentsInChildren<T>(includeInactive);
+            return attached.GetComponentsInChildren<T>(includeInactive);
         }
 
         public T GetComponentInParent<T>()
         {
-            return owner.GetComponentInParent<T>();
+            return attached.GetComponentInParent<T>();
         }
     }
 
@@ -199,13 +199,9 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            return Host.Engine.StartRoutine(this, routine);
-        }
     }
 
-    public sealed class Coroutine
+    internal sealed class Coroutine
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal MonoBehaviour owner;

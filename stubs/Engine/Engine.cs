@@ -13,7 +13,7 @@ namespace Host
 {
     public static class Engine
     {
-        public const float Step = 1f / 60f;
+        internal const float Step = 1f / 60f;
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static long frame;
         private static readonly List<Object> doomed = new List<Object>();
@@ -79,13 +79,12 @@ namespace Host
             return (T)map[original];
         }
 
-        internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
+        private static void StartRoutine(MonoBehaviour owner, IEnumerator routine)
         {
             var coroutine = new Coroutine { owner = owner };
             coroutine.stack.Push(routine);
             routines.Add(coroutine);
             Advance(coroutine);
-            return coroutine;
         }
 
         internal static void Wake(Component component)
@@ -123,7 +122,7 @@ namespace Host
             {
                 if (component is Transform || !component) continue;
                 var clone = (Component)Activator.CreateInstance(component.GetType(), true);
-                clone.owner = go;
+                clone.attached = go;
                 if (clone is Behaviour behaviour) behaviour.enabled = ((Behaviour)component).enabled;
                 go.components.Add(clone);
                 map[component] = clone;
