@@ -33,7 +33,6 @@ public sealed class AkLogEntry
 public static class AkSoundEngine
 {
     public static readonly List<AkLogEntry> Log = new List<AkLogEntry>();
-    private static readonly Dictionary<string, uint> banks = new Dictionary<string, uint>();
     private static readonly Dictionary<uint, string> names = new Dictionary<uint, string>();
     private static readonly Dictionary<(GameObject, string), float> parameters = new Dictionary<(GameObject, string), float>();
     private static uint nextPlayingId;
@@ -56,7 +55,6 @@ public static class AkSoundEngine
     public static AKRESULT LoadBankMemoryCopy(string bankName, byte[] data, out uint bankId)
     {
         bankId = GetIDFromString(bankName);
-        banks[bankName] = bankId;
         return AKRESULT.AK_Success;
     }
 

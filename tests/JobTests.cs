@@ -96,6 +96,7 @@ namespace Tests
                 Util.PlaySound(player.modelLocator.modelTransform.GetComponent<FootstepHandler>().baseFootstepString, player.gameObject);
                 Assert.Equal(new[] { "Eclipse_Mercenary_Mantis_swing", "Eclipse_Mercenary_Mantis_jump", "Eclipse_Mercenary_Mantis_step" }, Session.Posted(mark));
                 Assert.Equal(AkSoundEngine.Log[mark].PlayingId, swing);
+                Assert.Same(player.modelLocator.modelTransform.gameObject, AkSoundEngine.Log[mark].Target);
                 mark = AkSoundEngine.Log.Count;
                 Util.PlaySound(GroundLight2.slash1Sound, enemy.gameObject);
                 Session.Apply(player, "skinMercDefault");

@@ -19,9 +19,9 @@ namespace Host
 
         public static GameObject MercBody { get; private set; }
 
-        public static GameObject EnemyBody { get; private set; }
-
         public static GameObject MercDisplay { get; private set; }
+
+        private static GameObject enemyBody;
 
         /// <summary>
         /// Ends the previous session (every object destroyed, with its messages) and builds the
@@ -64,7 +64,7 @@ namespace Host
 
         public static CharacterBody SpawnEnemy()
         {
-            var body = Object.Instantiate(EnemyBody).GetComponent<CharacterBody>();
+            var body = Object.Instantiate(enemyBody).GetComponent<CharacterBody>();
             body.transform.position = new Vector3(0, 0, 3);
             return body;
         }
@@ -145,15 +145,15 @@ namespace Host
             mask.EnableKeyword("USE_CLOUDS");
             mask.EnableKeyword("CLOUDOFFSET");
             Child(expose, "Mask").AddComponent<MeshRenderer>().sharedMaterial = mask;
-            EnemyBody = Asset("EnemyBody");
-            EnemyBody.AddComponent<CharacterBody>().mercExposeEffectPrefab = expose;
-            var hurtBox = Child(EnemyBody, "HurtBox");
+            enemyBody = Asset("EnemyBody");
+            enemyBody.AddComponent<CharacterBody>().mercExposeEffectPrefab = expose;
+            var hurtBox = Child(enemyBody, "HurtBox");
             hurtBox.transform.localPosition = new Vector3(0, 1, 0);
             hurtBox.AddComponent<HurtBox>();
             hurtBox.AddComponent<SurfaceDefProvider>().surfaceDef = new SurfaceDef { name = "sdFlesh", impactSoundString = "Play_impact_flesh" };
             body.mercExposeEffectPrefab = expose;
             BodyCatalog.bodies.Add(MercBody);
-            BodyCatalog.bodies.Add(EnemyBody);
+            BodyCatalog.bodies.Add(enemyBody);
 
             GroundLight2.swingEffectPrefab = Effect(remap, "MercSwordSlash", null);
             GroundLight2.hitEffectPrefab = Effect(remap, "MercSwordHit", "Play_merc_sword_impact");

@@ -135,7 +135,6 @@ namespace RoR2
     public sealed class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex;
 
         public void ApplySkin(int skinIndex)
         {
@@ -146,7 +145,6 @@ namespace RoR2
         {
             var skin = self.skins[skinIndex];
             if (skin.runtimeSkin == null) return;
-            self.currentSkinIndex = skinIndex;
             foreach (var pair in skin.runtimeSkin.materials)
             {
                 var renderer = self.transform.Find(pair.Key)?.GetComponent<Renderer>();
