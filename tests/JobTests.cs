@@ -138,6 +138,12 @@ namespace Tests
                 Session.Apply(player, "skinMercDefault");
                 Assert.Null(model.Find("MercenaryCosmetics_02-whiteout"));
                 Assert.Equal("meshMerc", cloth.sharedMesh.name);
+                var bare = Game.SpawnPlayer();
+                var effects = new MercenaryEffects(bare.modelLocator.modelTransform.gameObject, MercenaryStyle.ForId("02-whiteout"));
+                bare.GetComponents<EntityStateMachine>()[1].SetState(new ThrowEvisProjectile());
+                effects.Update();
+                Assert.True(bare.modelLocator.modelTransform.GetComponentInChildren<ParticleSystem>().particleCount > 0);
+                effects.Dispose();
             }
         }
 

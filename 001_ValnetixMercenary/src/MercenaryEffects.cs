@@ -36,7 +36,7 @@ namespace Valnetix.Mercenary {
   foreach(EntityStateMachine machine in machines)if(machine&&machine.state!=null){Type type=machine.state.GetType();Type old;
    // A cue fires only when a machine's state type changes. The first state seen for a machine
    // counts as a change.
-   if(!states.TryGetValue(machine,out old)||old!=type){states[machine]=type;string cue=type.FullName=="EntityStates.Merc.Weapon.ThrowEvisProjectile"?"projectile":type.FullName=="EntityStates.Merc.FocusedAssaultPrep"?"assault":null;if(cue!=null){presentation.TryCue(cue);Cue(cue);}}}}
+   if(!states.TryGetValue(machine,out old)||old!=type){states[machine]=type;string cue=type.FullName=="EntityStates.Merc.Weapon.ThrowEvisProjectile"?"projectile":type.FullName=="EntityStates.Merc.FocusedAssaultPrep"?"assault":null;if(cue!=null){if(presentation)presentation.TryCue(cue);Cue(cue);}}}}
  /// <summary>
  /// Repeats of the same cue name within 0.075 s are dropped. A melee cue keeps the trail on for 0.2
  /// s. Counts are 7 for melee, 2 for step, 18 for death and 10 otherwise. Velocities follow a fixed
