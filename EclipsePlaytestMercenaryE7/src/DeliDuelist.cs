@@ -98,11 +98,11 @@ namespace EclipsePlaytestMercenaryE7
             foreach (var name in new[] { "MercMesh", "MercSwordMesh" })
             {
                 var body = sourceRenderers.Single(r => r.name == name);
-                var display3 = displayRenderers.Single(r => r.name == name);
+                var displayRenderer = displayRenderers.Single(r => r.name == name);
                 // The skin's mesh is remapped against the body renderer's bone list, and the
                 // preview reuses the same skin, so both must expose the same 93 bone names in the
                 // same order or the preview would deform wrongly.
-                if (body.bones.Length != 93 || !body.bones.Select(b => b ? b.name : "").SequenceEqual(display3.bones.Select(b => b ? b.name : "")))
+                if (body.bones.Length != 93 || !body.bones.Select(b => b ? b.name : "").SequenceEqual(displayRenderer.bones.Select(b => b ? b.name : "")))
                 { throw new InvalidOperationException("Deli body/display bone contract differs: " + name); }
             }
 

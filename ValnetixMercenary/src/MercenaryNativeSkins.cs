@@ -85,7 +85,7 @@ var tris=new int[tc];for(int i=0;i<tc;i++){tris[i]=br.ReadInt32();if(tris[i]<0||
 // Meshes over 65535 vertices need 32-bit indices, because 16-bit indices can address only 65536
 // vertices. Tangents are recalculated here because the file carries none and the normal map needs
 // them.
-var m2=new Mesh{indexFormat=vc>65535?UnityEngine.Rendering.IndexFormat.UInt32:UnityEngine.Rendering.IndexFormat.UInt16,vertices=verts,normals=normals,uv=uvs,boneWeights=weights,bindposes=binds,triangles=tris};m2.RecalculateBounds();m2.RecalculateTangents();return m2;}}
+var mesh=new Mesh{indexFormat=vc>65535?UnityEngine.Rendering.IndexFormat.UInt32:UnityEngine.Rendering.IndexFormat.UInt16,vertices=verts,normals=normals,uv=uvs,boneWeights=weights,bindposes=binds,triangles=tris};mesh.RecalculateBounds();mesh.RecalculateTangents();return mesh;}}
 /// <summary>
 /// This re-copies the body list whenever the game or main menu loads, so skins other mods add later
 /// also reach the menu display.

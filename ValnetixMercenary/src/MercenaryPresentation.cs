@@ -20,11 +20,11 @@ public sealed class MercenaryPresentation:BaseUnityPlugin{
   // Polls because the body prefab and its skins may not exist yet when Start runs.
   for(int attempt=0;attempt<120;attempt++){
    var prefab=BodyCatalog.FindBodyPrefab("MercBody");
-   var model=prefab?prefab.GetComponent<ModelLocator>():null;
-   var controller=model&&model.modelTransform?model.modelTransform.GetComponent<ModelSkinController>():null;
+   var locator=prefab?prefab.GetComponent<ModelLocator>():null;
+   var controller=locator&&locator.modelTransform?locator.modelTransform.GetComponent<ModelSkinController>():null;
    // A skin whose bank fails to load is still added to registered, so later attempts skip it
    // instead of retrying and logging the same failure every second.
-   if(controller){foreach(var skin in controller.skins){var style=MercenaryStyle.ForSkin(skin?skin.name:null);if(style!=null&&!registered.Contains(skin)){try{var bank=BankCatalog.Load(assets,style.Id);banks.Add(style.Id,bank);bridge.Register(skin,new NativeSkinPresentationDefinition(style.Id,model2=>Audio(model2,style,bank),model2=>new MercenaryEffects(model2,style)));registered.Add(skin);Logger.LogInfo("MERCENARY_PRESENTATION_REGISTERED "+style.Id);}catch(Exception error){Logger.LogError("MERCENARY_PRESENTATION_FAILED "+style.Id+" "+error);registered.Add(skin);}}}}
+   if(controller){foreach(var skin in controller.skins){var style=MercenaryStyle.ForSkin(skin?skin.name:null);if(style!=null&&!registered.Contains(skin)){try{var bank=BankCatalog.Load(assets,style.Id);banks.Add(style.Id,bank);bridge.Register(skin,new NativeSkinPresentationDefinition(style.Id,model=>Audio(model,style,bank),model=>new MercenaryEffects(model,style)));registered.Add(skin);Logger.LogInfo("MERCENARY_PRESENTATION_REGISTERED "+style.Id);}catch(Exception error){Logger.LogError("MERCENARY_PRESENTATION_FAILED "+style.Id+" "+error);registered.Add(skin);}}}}
    // Eight styles are expected. Up to 120 attempts one real-time second apart gives about two
    // minutes of polling before reporting whatever count was reached.
    if(banks.Count==8)break;
