@@ -93,7 +93,7 @@ namespace EclipsePlaytestMercenaryE7
             var survivor = SurvivorCatalog.FindSurvivorDefFromBody(mercenary);
             var display = survivor && survivor.displayPrefab ? survivor.displayPrefab.GetComponentInChildren<CharacterModel>(true) : null;
             if (!display) { throw new InvalidOperationException("Mercenary native display unavailable"); }
-            var displayRenderers = NativeRenderers.GetSkinRenderers<SkinnedMeshRenderer>(display, true, (SkinDefParams)null);
+            var displayRenderers = NativeRenderers.GetSkinRenderers<SkinnedMeshRenderer>(display, true, null);
 
             foreach (var name in new[] { "MercMesh", "MercSwordMesh" })
             {

@@ -193,7 +193,7 @@ namespace Valnetix.Mercenary
             // Only states whose full type name starts with "EntityStates.Merc." count. Any other
             // state runs with a null owner and is left unstyled.
             bool mercenary = state != null && (state.GetType().FullName ?? "").StartsWith("EntityStates.Merc.", StringComparison.Ordinal);
-            Within(mercenary ? MercenaryPresentation.Find(machine.gameObject) : null, mercenary ? (object)state : null, native);
+            Within(mercenary ? MercenaryPresentation.Find(machine.gameObject) : null, mercenary ? state : null, native);
         }
 
         private static void SetState(On.RoR2.EntityStateMachine.orig_SetState orig, EntityStateMachine self, EntityState state) { State(self, state, () => orig(self, state)); }

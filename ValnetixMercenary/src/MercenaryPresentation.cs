@@ -145,7 +145,7 @@ static class StartupGuard{
      // The deadline is checked before every step, including steps of nested iterators.
      if(expired())throw new TimeoutException("Mercenary native pack startup deadline exceeded.");
      var active=stack.Peek();advanced=active.MoveNext();
-     if(advanced)next=active.Current;else{var disposable=stack.Pop() as IDisposable;if(active is IDisposable)disposable.Dispose();}
+     if(advanced)next=active.Current;else{(stack.Pop() as IDisposable)?.Dispose();}
     }catch(Exception error){failure=error;}
     if(failure!=null)break;
     if(advanced){
