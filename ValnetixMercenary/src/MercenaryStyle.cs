@@ -42,7 +42,7 @@ namespace Valnetix.Mercenary {
  /// For t from 0 to 0.65 the colour fades from transparent to the look's colour, then to white at
  /// t=1. For example, t=0.325 gives the colour at half strength and half alpha.
  /// </summary>
- internal Color RampColor(float t){return t<.65f?Color.Lerp(new Color(0,0,0,0),Color,t/.65f):Color.Lerp(Color,new Color(1,1,1,1),(t-.65f)/.35f);}
+ internal Color RampColor(float t){return t<.65f?Color.Lerp(Color.clear,Color,t/.65f):Color.Lerp(Color,Color.white,(t-.65f)/.35f);}
  /// <summary>
  /// Alpha peaks on the centre row (v=0) and falls to 0 at the top and bottom edges. A sine ripple
  /// along u keeps the strength between 0.6 and 1.

@@ -231,6 +231,7 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1, 1, 1, 1);
+        public static Color clear => new Color(0, 0, 0, 0);
 
         public static Color Lerp(Color from, Color to, float t)
         {
