@@ -13,14 +13,14 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// One test a job (shared/JOBS.md), through the plug-ins as the loader joins them.
+    /// One test a job, through the plug-ins as the loader joins them.
     /// </summary>
     public class JobTests
     {
         private static readonly string[] Native = MercenaryStyle.All.Select(s => s.SkinName).Where(n => n.StartsWith("ValnetixMercenary")).ToArray();
 
         [Fact]
-        public void J1_NativeOutfitPackAddsSevenOutfitsToBodyAndDisplay()
+        public void NativeOutfitPackAddsSevenOutfitsToBodyAndDisplay()
         {
             using (var session = new Session())
             {
@@ -35,7 +35,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_DeliDuelistIsAddedOnceOrFailsWithItsLog()
+        public void DeliDuelistIsAddedOnceOrFailsWithItsLog()
         {
             using (var session = new Session())
             {
@@ -54,7 +54,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_DisplayCopiesTheBodyListOnLoadAndOnTheMainMenu()
+        public void DisplayCopiesTheBodyListOnLoadAndOnTheMainMenu()
         {
             // Each skin plug-in alone: the native pack without the Deli Duelist, then the Deli Duelist
             // with the native pack disabled.
@@ -72,7 +72,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_EachOutfitIsRegisteredAndAMissingBankFailsOnlyItsOwn()
+        public void EachOutfitIsRegisteredAndAMissingBankFailsOnlyItsOwn()
         {
             using (var session = new Session(root => File.Delete(Path.Combine(root, "ValnetixMercenary", "audio", "Eclipse_Mercenary_Mantis.bnk"))))
             {
@@ -84,7 +84,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_OutfitEventsReplaceMappedNativeSounds()
+        public void OutfitEventsReplaceMappedNativeSounds()
         {
             using (new Session())
             {
@@ -106,7 +106,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_EffectsFollowTheModelAndAreFreedWhenTheOutfitGoes()
+        public void EffectsFollowTheModelAndAreFreedWhenTheOutfitGoes()
         {
             using (new Session())
             {
@@ -148,7 +148,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_ExposeMarkShowsTheLocalOutfitUntilTheEffectEndsOrTheOutfitChanges()
+        public void ExposeMarkShowsTheLocalOutfitUntilTheEffectEndsOrTheOutfitChanges()
         {
             using (new Session())
             {
@@ -176,7 +176,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_NativeEffectsTakeTheOutfitColourAndHitSound()
+        public void NativeEffectsTakeTheOutfitColourAndHitSound()
         {
             using (new Session())
             {
@@ -199,7 +199,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_ShutdownPutsBackNativeSoundsAndMaterials()
+        public void ShutdownPutsBackNativeSoundsAndMaterials()
         {
             using (var session = new Session())
             {
